@@ -204,7 +204,7 @@ static class UpdateEngine
     /// <summary>Terminate any known Android Helper EXE running from targetDir.</summary>
     public static bool StopRunningTargets(string targetDir)
     {
-        string full = Path.GetFullPath(targetDir).TrimEnd('\\').ToLowerInvariant();
+        string full = Path.GetFullPath(targetDir).TrimEnd('\\', '/').ToLowerInvariant();
         var procs = new List<Process>();
         foreach (string name in new[] { "AndroidHelper", "AndroidWorker" })
         {
@@ -213,7 +213,7 @@ static class UpdateEngine
                 try
                 {
                     string exe = p.MainModule != null ? Path.GetFullPath(p.MainModule.FileName).ToLowerInvariant() : "";
-                    if (string.IsNullOrEmpty(exe) || exe.StartsWith(full + "\\")) procs.Add(p);
+                    if (string.IsNullOrEmpty(exe) || exe.StartsWith(full + Path.DirectorySeparatorChar)) procs.Add(p);
                 }
                 catch { procs.Add(p); }
             }

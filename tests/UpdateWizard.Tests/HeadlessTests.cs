@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -81,5 +82,29 @@ public class HeadlessTests
 
         Assert.Equal(1, Pkg.Run(out output, "--rollback-headless", Pkg.Target()));
         Assert.StartsWith("ERROR: ", output);
+    }
+
+    [Fact]
+    public void ApplyStopsAndroidWorkerRunningFromTheTargetOnly()
+    {
+        string target = Pkg.Target();
+        string inTarget = Path.Combine(target, "AndroidWorker.exe");
+        string elsewhere = Path.Combine(Pkg.TempDir("other"), "AndroidWorker.exe");
+        File.Copy("/bin/sleep", inTarget);
+        File.Copy("/bin/sleep", elsewhere);
+        Process a = Process.Start(new ProcessStartInfo(inTarget, "60") { UseShellExecute = false });
+        Process b = Process.Start(new ProcessStartInfo(elsewhere, "60") { UseShellExecute = false });
+        try
+        {
+            string output;
+            Assert.Equal(0, Pkg.Run(out output, "--apply-headless", Pkg.Package(Pkg.Manifest()), target));
+            Assert.True(a.WaitForExit(5000));
+            Assert.False(b.HasExited);
+        }
+        finally
+        {
+            foreach (Process p in new[] { a, b })
+                if (!p.HasExited) p.Kill();
+        }
     }
 }
