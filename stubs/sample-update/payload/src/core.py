@@ -1,0 +1,2 @@
+# Stand-in for the Android Helper core module, as the sample update ships it.
+VERSION = "9.2"
