@@ -122,6 +122,7 @@ static class UpdateEngine
             };
             wc.DownloadFileAsync(new Uri(url), destPath);
             while (!done.WaitOne(40)) Application.DoEvents();
+            done.Close();
             if (err != null) throw err;
         }
     }
@@ -246,71 +247,78 @@ static class UpdateEngine
         int total = Math.Max(1, manifest.Files.Count + manifest.Delete.Count);
         int done = 0;
 
-        using (ZipArchive zipFile = ZipFile.OpenRead(updateZipPath))
+        // The meta is written in finally, so a copy that fails midway still leaves a backup that
+        // RollbackLatest can find and restore.
+        try
         {
-            foreach (UpdateManifestFile f in manifest.Files)
+            using (ZipArchive zipFile = ZipFile.OpenRead(updateZipPath))
             {
-                done++;
-                if (progress != null) progress("Copying " + f.Path, (done * 90) / total);
-
-                string target = Path.Combine(targetDir, f.Path.Replace('/', Path.DirectorySeparatorChar));
-                if (File.Exists(target))
+                foreach (UpdateManifestFile f in manifest.Files)
                 {
-                    string bkp = Path.Combine(backupFiles, f.Path.Replace('/', Path.DirectorySeparatorChar));
-                    Directory.CreateDirectory(Path.GetDirectoryName(bkp));
-                    File.Copy(target, bkp, true);
-                    backedUp.Add(f.Path);
-                }
-                else added.Add(f.Path);
+                    done++;
+                    if (progress != null) progress("Copying " + f.Path, (done * 90) / total);
 
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                ZipArchiveEntry ze = zipFile.GetEntry("payload/" + f.Path);
-                for (int attempt = 0; attempt < 10; attempt++)
-                {
-                    try
+                    string target = Path.Combine(targetDir, f.Path.Replace('/', Path.DirectorySeparatorChar));
+                    if (File.Exists(target))
                     {
-                        using (Stream es = ze.Open())
-                        using (var fs = File.Create(target))
-                            es.CopyTo(fs);
-                        break;
+                        string bkp = Path.Combine(backupFiles, f.Path.Replace('/', Path.DirectorySeparatorChar));
+                        Directory.CreateDirectory(Path.GetDirectoryName(bkp));
+                        File.Copy(target, bkp, true);
+                        backedUp.Add(f.Path);
                     }
-                    catch (Exception ex)
+                    else added.Add(f.Path);
+
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    ZipArchiveEntry ze = zipFile.GetEntry("payload/" + f.Path);
+                    for (int attempt = 0; attempt < 10; attempt++)
                     {
-                        if ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 9)
+                        try
                         {
-                            System.Threading.Thread.Sleep(250);
-                            continue;
+                            using (Stream es = ze.Open())
+                            using (var fs = File.Create(target))
+                                es.CopyTo(fs);
+                            break;
                         }
-                        throw;
+                        catch (Exception ex)
+                        {
+                            if ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 9)
+                            {
+                                System.Threading.Thread.Sleep(250);
+                                continue;
+                            }
+                            throw;
+                        }
                     }
                 }
-            }
 
-            foreach (string rel in manifest.Delete)
-            {
-                done++;
-                if (progress != null) progress("Removing " + rel, (done * 90) / total);
-                string t = Path.Combine(targetDir, rel.Replace('/', Path.DirectorySeparatorChar));
-                if (File.Exists(t))
+                foreach (string rel in manifest.Delete)
                 {
-                    string bkp = Path.Combine(backupFiles, rel.Replace('/', Path.DirectorySeparatorChar));
-                    Directory.CreateDirectory(Path.GetDirectoryName(bkp));
-                    File.Copy(t, bkp, true);
-                    backedUp.Add(rel);
-                    File.Delete(t);
+                    done++;
+                    if (progress != null) progress("Removing " + rel, (done * 90) / total);
+                    string t = Path.Combine(targetDir, rel.Replace('/', Path.DirectorySeparatorChar));
+                    if (File.Exists(t))
+                    {
+                        string bkp = Path.Combine(backupFiles, rel.Replace('/', Path.DirectorySeparatorChar));
+                        Directory.CreateDirectory(Path.GetDirectoryName(bkp));
+                        File.Copy(t, bkp, true);
+                        backedUp.Add(rel);
+                        File.Delete(t);
+                    }
                 }
             }
         }
-
-        var meta = new Dictionary<string, object> {
-            { "previous_version", prevVersion },
-            { "applied_version", manifest.Version },
-            { "created_at", DateTime.UtcNow.ToString("o") },
-            { "backed_up", backedUp.ToArray() },
-            { "added", added.ToArray() }
-        };
-        File.WriteAllText(Path.Combine(backupRoot, "backup_meta.json"),
-            Json.Serialize(meta), new UTF8Encoding(false));
+        finally
+        {
+            var meta = new Dictionary<string, object> {
+                { "previous_version", prevVersion },
+                { "applied_version", manifest.Version },
+                { "created_at", DateTime.UtcNow.ToString("o") },
+                { "backed_up", backedUp.ToArray() },
+                { "added", added.ToArray() }
+            };
+            File.WriteAllText(Path.Combine(backupRoot, "backup_meta.json"),
+                Json.Serialize(meta), new UTF8Encoding(false));
+        }
 
         if (!string.IsNullOrEmpty(manifest.Version))
             File.WriteAllText(Path.Combine(targetDir, "version.txt"), manifest.Version + "\n", new UTF8Encoding(false));
@@ -348,7 +356,7 @@ static class UpdateEngine
         if (dirs.Length == 0) return null;
         Array.Sort(dirs, StringComparer.OrdinalIgnoreCase);
         for (int i = dirs.Length - 1; i >= 0; i--)
-            if (File.Exists(Path.Combine(dirs[i], "backup_meta.json"))) return dirs[i];
+            if (!dirs[i].EndsWith("_restored") && File.Exists(Path.Combine(dirs[i], "backup_meta.json"))) return dirs[i];
         return null;
     }
 

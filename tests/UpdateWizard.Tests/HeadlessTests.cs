@@ -80,8 +80,23 @@ public class HeadlessTests
         Assert.True(Directory.Exists(backup + "_restored"));
         Assert.False(Directory.Exists(backup));
 
-        Assert.Equal(1, Pkg.Run(out output, "--rollback-headless", Pkg.Target()));
+        // The restored backup is not picked again.
+        Assert.Equal(1, Pkg.Run(out output, "--rollback-headless", target));
         Assert.StartsWith("ERROR: ", output);
+    }
+
+    [Fact]
+    public void ApplyThatFailsMidwayCanBeRolledBack()
+    {
+        // A folder where src/extras.py goes makes the second copy fail after src/core.py was replaced.
+        string target = Pkg.Target();
+        Directory.CreateDirectory(Path.Combine(target, "src", "extras.py"));
+        string output;
+        Assert.Equal(1, Pkg.Run(out output, "--apply-headless", Pkg.Package(Pkg.Manifest()), target));
+        Assert.Equal(Pkg.NewCore, File.ReadAllText(Path.Combine(target, "src", "core.py")));
+
+        Assert.Equal(0, Pkg.Run(out output, "--rollback-headless", target));
+        Assert.Equal("old core\n", File.ReadAllText(Path.Combine(target, "src", "core.py")));
     }
 
     [Fact]
