@@ -87,6 +87,11 @@ internal class UpdateWizardForm : Form
         LoadDefaults(initialPathOrUrl);
         ShowPage(0);
 
+        // Closing while page 2 runs the install would dispose the controls its callbacks still use.
+        FormClosing += (s, e) => { if (pageIdx == 2) e.Cancel = true; };
+        // The last downloaded package is no longer needed once the wizard closes.
+        FormClosed += (s, e) => { if (tempDownloaded != "") File.Delete(tempDownloaded); };
+
         DragEnter += (s, e) => { if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
         // Only the first dropped item is used, and only if it is an existing file. The URL is
         // cleared because HandleNext gives a non-empty URL priority over the local file.
@@ -254,6 +259,7 @@ internal class UpdateWizardForm : Form
     private void ShowPage(int idx)
     {
         pageIdx = idx;
+        cancelBtn.Enabled = idx != 2;
         bodyPanel.Controls.Clear();
         bodyPanel.Controls.Add(stepLbl);
 
@@ -335,8 +341,8 @@ internal class UpdateWizardForm : Form
         else if (idx == 2)
         {
             stepLbl.Text = WizardLang.Get("step3Title");
-            // No Back or Next on the progress page, so the only way to leave it is Cancel or the
-            // install finishing.
+            // No Back or Next on the progress page, and Cancel is disabled, so the only way to leave
+            // it is the install finishing.
             bodyPanel.Controls.AddRange(new Control[] { progBar, logBox });
             backBtn.Visible = false;
             nextBtn.Visible = false;
@@ -403,6 +409,7 @@ internal class UpdateWizardForm : Form
                 nextBtn.Enabled = false;
                 if (!string.IsNullOrEmpty(url))
                 {
+                    if (tempDownloaded != "") File.Delete(tempDownloaded);
                     tempDownloaded = Path.Combine(Path.GetTempPath(), "ah_download_" + Guid.NewGuid().ToString("N") + ".update");
                     stepLbl.Text = WizardLang.Get("downloading");
                     // Lets the form repaint the new step text before DownloadUrl blocks the UI
@@ -548,13 +555,14 @@ internal class UpdateWizardForm : Form
         // This path runs the same steps as the wizard but stops running processes without asking.
         if (args.Length >= 3 && args[0] == "--apply-headless")
         {
+            string tmp = null;
             try
             {
                 string src = args[1];
                 string target = args[2];
                 if (src.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || src.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
-                    string tmp = Path.Combine(Path.GetTempPath(), "ah_dl_" + Guid.NewGuid().ToString("N") + ".update");
+                    tmp = Path.Combine(Path.GetTempPath(), "ah_dl_" + Guid.NewGuid().ToString("N") + ".update");
                     // A null progress callback is passed because there is no window to update.
                     UpdateEngine.DownloadUrl(src, tmp, null);
                     src = tmp;
@@ -573,6 +581,11 @@ internal class UpdateWizardForm : Form
             {
                 Console.Error.WriteLine("ERROR: " + ex.Message);
                 return 1;
+            }
+            finally
+            {
+                // The downloaded package is removed on success and on error.
+                if (tmp != null) File.Delete(tmp);
             }
         }
 

@@ -29,8 +29,12 @@ public class WizardTests
             Assert.Contains("  + src/extras.py  (7 B)", review);
             Assert.Contains("  - src/legacy.py  [delete]", review);
 
+            // Cancel, clicked while the install pumps messages, must not close the window mid-install.
+            Button cancel = Field<Button>(form, "cancelBtn");
+            form.BeginInvoke((MethodInvoker)(() => cancel.PerformClick()));
             next.PerformClick();
             Assert.Equal(3, Field<int>(form, "pageIdx"));
+            Assert.True(form.Visible);
             Assert.Equal("9.2\n", File.ReadAllText(Path.Combine(target, "version.txt")));
             Assert.False(File.Exists(Path.Combine(target, "src", "legacy.py")));
         }
