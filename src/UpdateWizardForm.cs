@@ -115,8 +115,8 @@ internal class UpdateWizardForm : Form
     /// </summary>
     private Button MakeBtn(string text, bool primary)
     {
-        Button b = new Button { Text = text, Height = 32, Width = 140, FlatStyle = FlatStyle.Flat, BackColor = primary ? Color.FromArgb(244, 244, 245) : CardDark, ForeColor = primary ? Color.FromArgb(14, 14, 16) : TextPrim, Cursor = Cursors.Hand };
-        b.FlatAppearance.BorderColor = primary ? Color.FromArgb(244, 244, 245) : BorderDark;
+        Button b = new Button { Text = text, Height = 32, Width = 140, FlatStyle = FlatStyle.Flat, BackColor = primary ? TextPrim : CardDark, ForeColor = primary ? Color.FromArgb(14, 14, 16) : TextPrim, Cursor = Cursors.Hand };
+        b.FlatAppearance.BorderColor = primary ? TextPrim : BorderDark;
         return b;
     }
 
@@ -225,8 +225,7 @@ internal class UpdateWizardForm : Form
     /// </summary>
     private void LoadDefaults(string initial)
     {
-        string found = UpdateEngine.DetectDefaultTarget();
-        targetBox.Text = found;
+        targetBox.Text = UpdateEngine.DetectDefaultTarget();
 
         if (!string.IsNullOrEmpty(initial))
         {
