@@ -229,7 +229,7 @@ static class UpdateEngine
             }
             catch { }
         }
-        System.Threading.Thread.Sleep(200);
+        Thread.Sleep(200);
         return true;
     }
 
@@ -283,7 +283,7 @@ static class UpdateEngine
                         {
                             if ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 9)
                             {
-                                System.Threading.Thread.Sleep(250);
+                                Thread.Sleep(250);
                                 continue;
                             }
                             throw;
